@@ -1,0 +1,14 @@
+using PyStudio.ViewModels;
+
+namespace PyStudio.Views;
+
+public partial class PyExamExamEditorPage : ContentPage
+{
+    public PyExamExamEditorPage(PyExamMyResultsViewModel vm) 
+    {
+        InitializeComponent();
+        // Every binding, including the delete buttons reaching RemoveQuestionCommand through
+        // QuestionsList, resolves against this object.
+        BindingContext = vm;
+    }
+}
