@@ -44,7 +44,7 @@ public sealed class OpenAiService : IAiService, IDisposable
 
         _http = new HttpClient
         {
-            BaseAddress = new Uri("https://api.openai.com/v1/"),
+            BaseAddress = new Uri(config["OpenAI:BaseUrl"] ?? "https://api.openai.com/v1/"),
             Timeout = TimeSpan.FromSeconds(60)
         };
         _http.DefaultRequestHeaders.Add("Authorization", $"Bearer {apiKey}");

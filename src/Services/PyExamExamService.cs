@@ -14,7 +14,7 @@ namespace PyStudio.Services;
 /// </summary>
 public class PyExamExamService : IPyExamExamService
 {
-    private const string BaseUrl = "https://exam-rtdb.example";
+    private static string BaseUrl => Preferences.Get("pyexam_db_url", "https://exam-rtdb.example");
 
     // Student codes: 6 chars from an alphabet that avoids 0/O and 1/I.
     private const string CodeAlphabet = "ABCDEFGHJKMNPQRSTUVWXYZ23456789";
@@ -844,7 +844,7 @@ public class PyExamExamService : IPyExamExamService
     /// its questions into /pyexam_qbank with stable seed_* keys via a single PATCH —
     /// overwrites existing seed keys, never touches manual entries.
     /// </summary>
-    public async Task<(int Count, string Status)> ImportSeedQuestionsAsync()
+    public async Task<(int Added, string Reason)> ImportSeedQuestionsAsync()
     {
         var uid = await GetUidAsync();
         if (uid is null) return (0, "تعذّر تسجيل الدخول");

@@ -14,7 +14,7 @@ namespace PyStudio.Services;
 
 public class PyExamService : IPyExamService
 {
-    private const string BaseUrl = "https://classroom-db.example";
+    private static string BaseUrl => Preferences.Get("pyexam_db_url", "https://classroom-db.example");
     private const string CodeAlphabet = "ABCDEFGHJKMNPQRSTUVWXYZ23456789";
 
     private readonly IPyExamAuthService _auth;
@@ -87,7 +87,7 @@ public class PyExamService : IPyExamService
         }
     }
 
-    public async Task<(bool ok, string message)> ActivateTeacherAsync(string code)
+    public async Task<(bool Ok, string Message)> ActivateTeacherAsync(string code)
     {
         code = code.Trim().ToUpperInvariant();
         if (string.IsNullOrEmpty(code))
@@ -163,7 +163,7 @@ public class PyExamService : IPyExamService
         return null;
     }
 
-    public async Task<(bool ok, string message)> JoinClassAsync(string code, string studentName)
+    public async Task<(bool Ok, string Message)> JoinClassAsync(string code, string studentName)
     {
         code = code.Trim().ToUpperInvariant();
         studentName = studentName.Trim();

@@ -71,8 +71,8 @@ public interface IPyExamExamService
     Task<List<PyExamMyExamEntry>> GetMyExamsAsync();
 
     /// <summary>
-    /// Score and PassMark come back with the rows so the caller can judge pass or fail without a
-    /// second request.
+    /// Score and Total come back with the rows so the caller can show "score of total"; Total is
+    /// the number of reviewed rows.
     /// </summary>
-    Task<(List<PyExamReviewRow> Rows, int Score, int PassMark)> GetMyExamReviewAsync(string examId);
+    Task<(List<PyExamReviewRow> Rows, int Score, int Total)> GetMyExamReviewAsync(string examId);
 }

@@ -14,8 +14,8 @@ namespace PyStudio.Services.Interfaces
 
         Task<(bool Ok, string Message)> RedeemPromoAsync(string code);
         /// <summary>
-        /// Returns whether refreshed state was obtained; cached state is what the properties report
-        /// otherwise.
+        /// Returns IsSubscribed after the check; when the server can't be reached, the cached state
+        /// is what the properties report.
         /// </summary>
         Task<bool> RefreshAsync();
     }

@@ -1,0 +1,195 @@
+// Stand-in for the MAUI platform layer on Linux, where MAUI has no platform of its own: a dispatcher
+// that runs work on the calling thread, and plain implementations of the Essentials services the app
+// uses (preferences and secure storage in JSON files, app folders under a data folder, package files
+// from the app's output folder, an in-memory clipboard, a file picker that returns the path its
+// caller last gave it). Nothing is drawn.
+using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.ApplicationModel.DataTransfer;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Storage;
+
+namespace MauiHost;
+
+public static class HeadlessPlatform
+{
+    /// <summary>The path the next file pick returns; null means the user cancels.</summary>
+    public static string? PickedFile { get; set; }
+
+    public static void Init(string dataDir)
+    {
+        Directory.CreateDirectory(dataDir);
+        DispatcherProvider.SetCurrent(new HeadlessDispatcherProvider());
+        SetInternal(typeof(Preferences), "SetDefault", new JsonPreferences(Path.Combine(dataDir, "preferences.json")));
+        SetInternal(typeof(SecureStorage), "SetDefault", new JsonSecureStorage(Path.Combine(dataDir, "secure_storage.json")));
+        SetInternal(typeof(FileSystem), "SetCurrent", new HeadlessFileSystem(dataDir));
+        SetInternal(typeof(Clipboard), "SetDefault", new MemoryClipboard());
+        SetInternal(typeof(FilePicker), "SetDefault", new GivenPathFilePicker());
+        SetInternal(typeof(MainThread), "SetCustomImplementation", () => true, (Action<Action>)(action => action()));
+    }
+
+    private static void SetInternal(Type type, string method, params object[] args) =>
+        type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, args);
+
+    private sealed class HeadlessDispatcherProvider : IDispatcherProvider
+    {
+        private readonly HeadlessDispatcher _dispatcher = new();
+        public IDispatcher GetForCurrentThread() => _dispatcher;
+    }
+
+    private sealed class HeadlessDispatcher : IDispatcher
+    {
+        public bool IsDispatchRequired => false;
+
+        public bool Dispatch(Action action)
+        {
+            action();
+            return true;
+        }
+
+        public bool DispatchDelayed(TimeSpan delay, Action action)
+        {
+            Task.Delay(delay).ContinueWith(_ => action());
+            return true;
+        }
+
+        public IDispatcherTimer CreateTimer() => new HeadlessTimer();
+    }
+
+    private sealed class HeadlessTimer : IDispatcherTimer
+    {
+        private Timer? _timer;
+        public TimeSpan Interval { get; set; }
+        public bool IsRepeating { get; set; } = true;
+        public bool IsRunning => _timer is not null;
+        public event EventHandler? Tick;
+
+        public void Start()
+        {
+            Stop();
+            _timer = new Timer(_ =>
+            {
+                if (!IsRepeating) Stop();
+                Tick?.Invoke(this, EventArgs.Empty);
+            }, null, Interval, IsRepeating ? Interval : Timeout.InfiniteTimeSpan);
+        }
+
+        public void Stop()
+        {
+            _timer?.Dispose();
+            _timer = null;
+        }
+    }
+
+    /// <summary>A JSON file of named sections, each a map of keys to values.</summary>
+    private class JsonStore(string path)
+    {
+        private readonly JsonObject _root = File.Exists(path) ? JsonNode.Parse(File.ReadAllText(path))!.AsObject() : new();
+
+        protected JsonObject Section(string? name)
+        {
+            name ??= "";
+            if (_root[name] is not JsonObject section)
+                _root[name] = section = new JsonObject();
+            return section;
+        }
+
+        protected void Save() => File.WriteAllText(path, _root.ToJsonString());
+    }
+
+    private sealed class JsonPreferences(string path) : JsonStore(path), IPreferences
+    {
+        public bool ContainsKey(string key, string? sharedName = null)
+        {
+            lock (this) return Section(sharedName).ContainsKey(key);
+        }
+
+        public void Remove(string key, string? sharedName = null)
+        {
+            lock (this) { Section(sharedName).Remove(key); Save(); }
+        }
+
+        public void Clear(string? sharedName = null)
+        {
+            lock (this) { Section(sharedName).Clear(); Save(); }
+        }
+
+        public void Set<T>(string key, T value, string? sharedName = null)
+        {
+            lock (this)
+            {
+                Section(sharedName)[key] = value is null ? null : JsonSerializer.SerializeToNode(value);
+                Save();
+            }
+        }
+
+        public T Get<T>(string key, T defaultValue, string? sharedName = null)
+        {
+            lock (this)
+                return Section(sharedName)[key] is { } node ? node.Deserialize<T>()! : defaultValue;
+        }
+    }
+
+    private sealed class JsonSecureStorage(string path) : JsonStore(path), ISecureStorage
+    {
+        public Task<string?> GetAsync(string key)
+        {
+            lock (this) return Task.FromResult(Section(null)[key]?.GetValue<string>());
+        }
+
+        public Task SetAsync(string key, string value)
+        {
+            lock (this) { Section(null)[key] = value; Save(); }
+            return Task.CompletedTask;
+        }
+
+        public bool Remove(string key)
+        {
+            lock (this) { var removed = Section(null).Remove(key); Save(); return removed; }
+        }
+
+        public void RemoveAll()
+        {
+            lock (this) { Section(null).Clear(); Save(); }
+        }
+    }
+
+    private sealed class HeadlessFileSystem(string dataDir) : IFileSystem
+    {
+        public string CacheDirectory { get; } = Directory.CreateDirectory(Path.Combine(dataDir, "cache")).FullName;
+        public string AppDataDirectory { get; } = Directory.CreateDirectory(Path.Combine(dataDir, "appdata")).FullName;
+
+        public Task<Stream> OpenAppPackageFileAsync(string filename) =>
+            Task.FromResult<Stream>(File.OpenRead(Path.Combine(AppContext.BaseDirectory, filename)));
+
+        public Task<bool> AppPackageFileExistsAsync(string filename) =>
+            Task.FromResult(File.Exists(Path.Combine(AppContext.BaseDirectory, filename)));
+    }
+
+    private sealed class MemoryClipboard : IClipboard
+    {
+        private string? _text;
+        public bool HasText => !string.IsNullOrEmpty(_text);
+        public event EventHandler<EventArgs>? ClipboardContentChanged;
+
+        public Task SetTextAsync(string? text)
+        {
+            _text = text;
+            ClipboardContentChanged?.Invoke(this, EventArgs.Empty);
+            return Task.CompletedTask;
+        }
+
+        public Task<string?> GetTextAsync() => Task.FromResult(_text);
+    }
+
+    private sealed class GivenPathFilePicker : IFilePicker
+    {
+        public Task<FileResult?> PickAsync(PickOptions? options = null) =>
+            Task.FromResult(PickedFile is null ? null : new FileResult(PickedFile));
+
+        public Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? options = null) =>
+            Task.FromResult<IEnumerable<FileResult>?>(PickedFile is null ? [] : [new FileResult(PickedFile)]);
+    }
+}
