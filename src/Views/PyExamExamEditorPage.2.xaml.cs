@@ -4,9 +4,9 @@ namespace PyStudio.Views;
 
 public partial class PyExamExamEditorPage : ContentPage
 {
-    public PyExamExamEditorPage(PyExamMyResultsViewModel vm) 
+    public PyExamExamEditorPage(PyExamExamEditorViewModel vm)
     {
-        InitializeComponent();
+        BuildEditorLayout();
         // Every binding, including the delete buttons reaching RemoveQuestionCommand through
         // QuestionsList, resolves against this object.
         BindingContext = vm;

@@ -1,4 +1,5 @@
 using CommunityToolkit.Maui.Converters;
+using PyStudio.Models;
 using PyStudio.ViewModels;
 
 namespace PyStudio.Views;
@@ -13,7 +14,7 @@ public partial class PyExamExamEditorPage : ContentPage
     {
         // The page title follows the view model's Title, not ExamTitle, which is the exam's own
         // name typed below.
-        SetBinding(TitleProperty, nameof(PyExamExamEditorViewModel.Title));
+        this.SetBinding(TitleProperty, nameof(PyExamExamEditorViewModel.Title));
 
         // One converter instance serves every inverted binding on the page; it holds no state, so
         // sharing it is enough.
@@ -102,6 +103,17 @@ public partial class PyExamExamEditorPage : ContentPage
 
         var questionList = new CollectionView();
         questionList.SetBinding(ItemsView.ItemsSourceProperty, nameof(PyExamExamEditorViewModel.Questions));
+        questionList.ItemTemplate = new DataTemplate(() =>
+        {
+            var questionText = new Label { VerticalOptions = LayoutOptions.Center, LineBreakMode = LineBreakMode.TailTruncation };
+            questionText.SetBinding(Label.TextProperty, nameof(PyExamQuestionDraft.Q));
+            var removeButton = new Button { Text = "Remove" };
+            // The item's BindingContext is the draft, so the command comes from the list's, the view model.
+            removeButton.SetBinding(Button.CommandProperty, new Binding("BindingContext." + nameof(PyExamExamEditorViewModel.RemoveQuestionCommand), source: questionList));
+            removeButton.SetBinding(Button.CommandParameterProperty, ".");
+            Grid.SetColumn(removeButton, 1);
+            return new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }, ColumnSpacing = 8, Children = { questionText, removeButton } };
+        });
 
         var saveButton = new Button { Text = "Save exam" };
         saveButton.SetBinding(Button.CommandProperty, nameof(PyExamExamEditorViewModel.SaveExamCommand));

@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Layouts;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Layouts;
@@ -20,6 +19,7 @@ public partial class PyExamExamManagePage : ContentPage
     public PyExamExamManagePage(PyExamExamManageViewModel vm)
     {
         InitializeComponent();
+        LinksList.ItemTemplate = CreateStudentLinkTemplate();
         // Set after InitializeComponent so bindings declared in markup resolve against this view
         // model.
         BindingContext = vm;

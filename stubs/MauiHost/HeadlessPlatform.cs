@@ -2,12 +2,15 @@
 // that runs work on the calling thread, and plain implementations of the Essentials services the app
 // uses (preferences and secure storage in JSON files, app folders under a data folder, package files
 // from the app's output folder, an in-memory clipboard, a file picker that returns the path its
-// caller last gave it). Nothing is drawn.
+// caller last gave it), and dialogs that answer what their caller last gave them. Nothing is drawn.
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Storage;
 
@@ -28,6 +31,63 @@ public static class HeadlessPlatform
         SetInternal(typeof(Clipboard), "SetDefault", new MemoryClipboard());
         SetInternal(typeof(FilePicker), "SetDefault", new GivenPathFilePicker());
         SetInternal(typeof(MainThread), "SetCustomImplementation", () => true, (Action<Action>)(action => action()));
+    }
+
+    /// <summary>
+    /// Does the host's part of a start: resolves the app from its services, as MAUI does, and
+    /// lets it create its window.
+    /// </summary>
+    public static Microsoft.Maui.Controls.Window CreateWindow(Microsoft.Maui.Hosting.MauiApp mauiApp)
+    {
+        var app = mauiApp.Services.GetRequiredService<Microsoft.Maui.IApplication>();
+        var context = new Microsoft.Maui.MauiContext(mauiApp.Services);
+        var window = (Microsoft.Maui.Controls.Window)app.CreateWindow(new Microsoft.Maui.ActivationState(context));
+        AnswerDialogs(window);
+        return window;
+    }
+
+    /// <summary>What the next alert with an accept button answers (false: its cancel button).</summary>
+    public static bool AlertAnswer { get; set; }
+
+    /// <summary>The text the next prompt returns; null means the user cancels.</summary>
+    public static string? PromptAnswer { get; set; }
+
+    /// <summary>The button the next action sheet returns; null means the user cancels.</summary>
+    public static string? ActionSheetAnswer { get; set; }
+
+    /// <summary>The title and message of the last alert, prompt or action sheet shown.</summary>
+    public static string? LastDialog { get; private set; }
+
+    /// <summary>
+    /// The platform's part of DisplayAlert, DisplayPromptAsync and DisplayActionSheet: the window's
+    /// alert manager gets handlers that answer with the values above, and the root page is marked as
+    /// shown on the platform, so its requests are handed on instead of waiting for a handler.
+    /// </summary>
+    private static void AnswerDialogs(Microsoft.Maui.Controls.Window window)
+    {
+        var controls = typeof(Microsoft.Maui.Controls.Page).Assembly;
+        var subscriptionType = controls.GetType("Microsoft.Maui.Controls.Platform.IAlertManagerSubscription")!;
+        Func<Page, AlertArguments, Task<bool>> alert = (_, a) =>
+        {
+            LastDialog = $"{a.Title}: {a.Message}";
+            return Task.FromResult(a.Accept is not null && AlertAnswer);
+        };
+        Func<Page, ActionSheetArguments, Task<string?>> actionSheet = (_, a) =>
+        {
+            LastDialog = a.Title;
+            return Task.FromResult(ActionSheetAnswer ?? a.Cancel);
+        };
+        Func<Page, PromptArguments, Task<string?>> prompt = (_, a) =>
+        {
+            LastDialog = $"{a.Title}: {a.Message}";
+            return Task.FromResult(PromptAnswer);
+        };
+        var noFallback = Expression.Lambda(typeof(Func<>).MakeGenericType(subscriptionType), Expression.Constant(null, subscriptionType)).Compile();
+        var subscription = Activator.CreateInstance(controls.GetType("Microsoft.Maui.Controls.Platform.DelegateAlertSubscription")!,
+            BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, [alert, actionSheet, prompt, noFallback], null);
+        var alertManager = typeof(Microsoft.Maui.Controls.Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+        alertManager.GetType().GetField("_subscription", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(alertManager, subscription);
+        typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)!.SetValue(window.Page, true);
     }
 
     private static void SetInternal(Type type, string method, params object[] args) =>

@@ -130,32 +130,26 @@ public class ExamServiceTests
         Assert.True(await exams.DeleteBankQuestionAsync(stored.Id));
         Assert.DoesNotContain(await exams.GetBankQuestionsAsync(), q => q.Q == "bank question");
 
-        // A seed file of the test's own, two sources; importing twice replaces rather than duplicates.
-        await File.WriteAllTextAsync(Path.Combine(AppContext.BaseDirectory, "pyexam_qbank_seed.json"), JsonSerializer.Serialize(new object[]
-        {
-            new { source = "alpha", type = "mcq", unit = "u", q = "seed 1", choices = new[] { "x", "y" }, correct = 1 },
-            new { source = "alpha", type = "code", unit = "u", q = "seed 2", code = "print(1)", answer = "1" },
-            new { source = "beta", type = "mcq", unit = "v", q = "seed 3", choices = new[] { "x", "y" }, correct = 0 },
-        }));
-        Assert.Equal(3, (await exams.ImportSeedQuestionsAsync()).Added);
+        // The bundled seed file, two sources; importing twice replaces rather than duplicates.
+        Assert.Equal(6, (await exams.ImportSeedQuestionsAsync()).Added);
         var (added, reason) = await exams.ImportSeedQuestionsAsync();
-        Assert.Equal(3, added);
-        Assert.Contains("3", reason);
+        Assert.Equal(6, added);
+        Assert.Contains("6", reason);
         var bank = await exams.GetBankQuestionsAsync();
-        Assert.Equal(new[] { "seed_alpha_01", "seed_alpha_02", "seed_beta_01" }, bank.Select(q => q.Id).Where(id => id.StartsWith("seed_")).Order());
+        Assert.Equal(new[] { "seed_python_01", "seed_python_02", "seed_python_03", "seed_trainings_01", "seed_trainings_02", "seed_trainings_03" }, bank.Select(q => q.Id).Where(id => id.StartsWith("seed_")).Order());
         var seeded = bank.Where(q => q.Id.StartsWith("seed_")).OrderBy(q => q.Id).ToList();
 
         var fromBank = await exams.CreateExamFromBankAsync("From bank", "all", 2, 45, seeded);
         var key = await TestHost.GetAsync($"pyexam_exams/{fromBank}/answerKey");
-        Assert.Equal(3, key.GetArrayLength());
-        Assert.Equal("1", key[1].GetProperty("answer").GetString());
+        Assert.Equal(6, key.GetArrayLength());
+        Assert.Equal("ababab", key[1].GetProperty("answer").GetString());
 
         var revisionId = (await exams.CreateRevisionAsync("Loops review", seeded))!;
         var revision = Assert.Single(await exams.GetRevisionsAsync(), r => r.Id == revisionId);
-        Assert.Equal(("Loops review", true, 3), (revision.Title, revision.Active, revision.QuestionCount));
+        Assert.Equal(("Loops review", true, 6), (revision.Title, revision.Active, revision.QuestionCount));
         var revisionQuestions = await exams.GetRevisionQuestionsAsync(revisionId);
-        Assert.Equal(new[] { "seed 1", "seed 2", "seed 3" }, revisionQuestions.Select(q => q.Q));
-        Assert.Equal("1", revisionQuestions[1].Answer);
+        Assert.Equal(seeded.Select(q => (q.Q, q.Code)), revisionQuestions.Select(q => (q.Q, q.Code)));
+        Assert.Equal("ababab", revisionQuestions[1].Answer);
         Assert.True(await exams.DeleteRevisionAsync(revisionId));
         Assert.DoesNotContain(await exams.GetRevisionsAsync(), r => r.Id == revisionId);
     }

@@ -4,6 +4,9 @@ using System.Text;
 using System.Text.Json;
 using Backend;
 using MauiHost;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Hosting;
 using Microsoft.Maui.Storage;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -25,10 +28,37 @@ public static class TestHost
         return backend;
     });
 
+    private static readonly Lazy<(MauiApp App, Window Window)> LazyApp = new(() =>
+    {
+        _ = Backend;
+        var app = MauiProgram.CreateMauiApp();
+        return (app, HeadlessPlatform.CreateWindow(app));
+    });
+
     private static readonly HttpClient Http = new();
     private static string? _consoleToken;
 
     public static BackendServer Backend => LazyBackend.Value;
+
+    /// <summary>The app as MauiProgram joins it, its window open: Shell.Current is its shell.</summary>
+    public static MauiApp App => LazyApp.Value.App;
+
+    public static Window Window => LazyApp.Value.Window;
+
+    public static T Resolve<T>() where T : notnull => App.Services.GetRequiredService<T>();
+
+    /// <summary>
+    /// Services of a second start of the app (new singletons): after NewIdentity() they sign in as
+    /// another user, while Shell.Current stays the first app's.
+    /// </summary>
+    public static IServiceProvider NewServices()
+    {
+        _ = App;
+        return MauiProgram.CreateMauiApp().Services;
+    }
+
+    /// <summary>The page on top of the Shell's navigation stack.</summary>
+    public static Page TopPage() => Shell.Current.Navigation.NavigationStack.Last();
 
     /// <summary>Points every outside service of the app at baseUrl.</summary>
     public static void PointAt(string baseUrl)
