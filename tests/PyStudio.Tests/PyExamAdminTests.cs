@@ -1,3 +1,4 @@
+using MauiHost;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using PyStudio.Models;
 using PyStudio.ViewModels;
@@ -8,8 +9,8 @@ namespace PyStudio.Tests;
 /// <summary>
 /// The admin screens as an admin reaches them: the admin page first, every other screen opened by
 /// the view models, on the app's shell. Data that the console or the web exam page would write is
-/// written straight into the backend stand-in. Prompts and confirmations never return headless,
-/// so the commands that ask one are left to the service tests.
+/// written straight into the backend stand-in. Prompts and confirmations answer what
+/// HeadlessPlatform is given.
 /// </summary>
 public class PyExamAdminTests
 {
@@ -301,7 +302,13 @@ public class PyExamAdminTests
         Assert.Equal((false, 0, false), (Tree(card).OfType<CheckBox>().Single().IsChecked, bank.SelectedCount, bank.HasSelection));
         bank.SelectAllCommand.Execute(null);
         Assert.Equal((bank.Questions.Count, true), (bank.SelectedCount, bank.HasSelection));
-        bank.ClearSelectionCommand.Execute(null);
+
+        // An exam from the selection takes the title given at the prompt, then the selection clears.
+        var examTitle = "From bank " + NewId();
+        HeadlessPlatform.PromptAnswer = examTitle;
+        try { await bank.CreateExamFromSelectionCommand.ExecuteAsync(null); }
+        finally { HeadlessPlatform.PromptAnswer = null; }
+        Assert.Contains(examTitle, bank.SuccessMessage);
         Assert.Equal((0, false), (bank.SelectedCount, bank.HasSelection));
 
         var delete = Tree(card).OfType<Button>().Single();

@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
+using MauiHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
@@ -190,9 +191,10 @@ public class PyExamHomeTests : IAsyncLifetime
         Assert.Equal(new[] { (1, "✅", "c", "c", "why"), (2, "❌", "41", "42", "") },
             review.Rows.Select(r => (r.Number, r.Mark, r.MyAnswer, r.CorrectAnswer, r.Exp)));
 
-        // A closed review is refused with an alert (which may stay unanswered headless): nothing opens.
+        // A closed review is refused with an alert: nothing opens.
         var depth = Shell.Current.Navigation.NavigationStack.Count;
-        await Task.WhenAny(results.OpenReviewCommand.ExecuteAsync(results.Exams.Single(e => e.Title == "Closed")), Task.Delay(500));
+        await results.OpenReviewCommand.ExecuteAsync(results.Exams.Single(e => e.Title == "Closed"));
+        Assert.StartsWith("المراجعة مغلقة", HeadlessPlatform.LastDialog);
         Assert.Equal(depth, Shell.Current.Navigation.NavigationStack.Count);
     }
 
