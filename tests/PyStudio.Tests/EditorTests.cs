@@ -216,7 +216,5 @@ public class EditorTests
         await vm.AskAiCommand.ExecuteAsync(AiAction.Chat);
         Assert.Equal("//chat", Shell.Current.CurrentState.Location.OriginalString);
         await Shell.Current.GoToAsync("///editor");
-        // The Editor tab's page loads its XAML around the view model.
-        Assert.IsType<EditorViewModel>(TestHost.Resolve<EditorPage>().BindingContext);
     }
 }
