@@ -33,6 +33,16 @@ public static class HeadlessPlatform
         SetInternal(typeof(MainThread), "SetCustomImplementation", () => true, (Action<Action>)(action => action()));
     }
 
+    /// <summary>Points every outside service of the app (database, sign-in, AI) at baseUrl.</summary>
+    public static void PointAt(string baseUrl)
+    {
+        Preferences.Set("pyexam_db_url", baseUrl);
+        Preferences.Set("pyexam_auth_url", baseUrl + "/v1");
+        Preferences.Set("pyexam_token_url", baseUrl + "/v1");
+        Preferences.Set("groq_base_url", baseUrl + "/v1/");
+        Preferences.Set("openai_base_url", baseUrl + "/v1/");
+    }
+
     /// <summary>
     /// Does the host's part of a start: resolves the app from its services, as MAUI does, and
     /// lets it create its window.

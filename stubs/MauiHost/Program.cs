@@ -4,19 +4,11 @@
 // template makes. Nothing is drawn.
 using MauiHost;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Storage;
 using PyStudio;
 
 var backend = args.SkipWhile(a => a != "--backend").Skip(1).FirstOrDefault()?.TrimEnd('/');
 HeadlessPlatform.Init(Path.Combine(Path.GetTempPath(), "pystudio-host"));
-if (backend is not null)
-{
-    Preferences.Set("pyexam_db_url", backend);
-    Preferences.Set("pyexam_auth_url", backend + "/v1");
-    Preferences.Set("pyexam_token_url", backend + "/v1");
-    Preferences.Set("groq_base_url", backend + "/v1/");
-    Preferences.Set("openai_base_url", backend + "/v1/");
-}
+if (backend is not null) HeadlessPlatform.PointAt(backend);
 
 var window = HeadlessPlatform.CreateWindow(MauiProgram.CreateMauiApp());
 Console.WriteLine($"Window: {window.Title} (minimum {window.MinimumWidth}x{window.MinimumHeight})");

@@ -29,22 +29,12 @@ public class EditorTests
         }
     }
 
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(15);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            await Task.Delay(20);
-        }
-    }
-
     [Fact]
     public Task RunShowsOutputOrErrorAndFixErrorsSendsTheError() => WithStandInAi(async () =>
     {
         var vm = TestHost.Resolve<EditorViewModel>();
         Assert.Equal("main.py", vm.FileName);
-        await WaitUntil(() => vm.PythonStatus != "");
+        await TestHost.Until(() => vm.PythonStatus != "", 15);
         Assert.StartsWith("Python 3", vm.PythonStatus);
 
         vm.Code = "print('مرحبا', 6 * 7)";
@@ -73,7 +63,7 @@ public class EditorTests
         Click(page, "▶ Run");
         await run;
         Assert.Equal("Name: Hello سارة 12", vm.Output.Trim());
-        await WaitUntil(() => Shell.Current.Navigation.ModalStack.Count == 0);
+        await TestHost.Until(() => Shell.Current.Navigation.ModalStack.Count == 0, 15);
 
         var marker = Path.Combine(Path.GetTempPath(), $"ran{Guid.NewGuid():N}");
         vm.Code = $"open(r'{marker}', 'w').write(input('x? '))";
@@ -82,12 +72,12 @@ public class EditorTests
         await run;
         Assert.False(File.Exists(marker));
         Assert.Equal("Name: Hello سارة 12", vm.Output.Trim());
-        await WaitUntil(() => Shell.Current.Navigation.ModalStack.Count == 0);
+        await TestHost.Until(() => Shell.Current.Navigation.ModalStack.Count == 0, 15);
     }
 
     private static async Task<StdinInputPage> ModalStdinPage()
     {
-        await WaitUntil(() => Shell.Current.Navigation.ModalStack.LastOrDefault() is StdinInputPage);
+        await TestHost.Until(() => Shell.Current.Navigation.ModalStack.LastOrDefault() is StdinInputPage, 15);
         return (StdinInputPage)Shell.Current.Navigation.ModalStack.Last();
     }
 
@@ -101,11 +91,11 @@ public class EditorTests
         vm.Code = "name = input('Name: ')\nprint('Hello', name)";
         await vm.RunInConsoleCommand.ExecuteAsync(null);
         Assert.True(vm.IsConsoleRunning);
-        await WaitUntil(() => vm.Output == "Name: ");
+        await TestHost.Until(() => vm.Output == "Name: ", 15);
 
         vm.ConsoleInput = "Ali";
         await vm.SendInputCommand.ExecuteAsync(null);
-        await WaitUntil(() => !vm.IsConsoleRunning);
+        await TestHost.Until(() => !vm.IsConsoleRunning, 15);
         Assert.StartsWith("Name: Ali\nHello Ali\n", vm.Output);
         Assert.Contains("exit code 0", vm.Output);
     }
@@ -116,9 +106,9 @@ public class EditorTests
         var vm = TestHost.Resolve<EditorViewModel>();
         vm.Code = "import time\nprint('started')\ntime.sleep(30)";
         await vm.RunInConsoleCommand.ExecuteAsync(null);
-        await WaitUntil(() => vm.Output.StartsWith("started"));
+        await TestHost.Until(() => vm.Output.StartsWith("started"), 15);
         vm.StopCommand.Execute(null);
-        await WaitUntil(() => !vm.IsConsoleRunning);
+        await TestHost.Until(() => !vm.IsConsoleRunning, 15);
         Assert.DoesNotContain("exit code 0", vm.Output);
         Assert.Contains("exit code", vm.Output);
 

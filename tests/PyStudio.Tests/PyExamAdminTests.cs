@@ -18,12 +18,6 @@ public class PyExamAdminTests
 
     private static string NewId() => Guid.NewGuid().ToString("N")[..10];
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
-    }
-
     private static T TopViewModel<T>() => Assert.IsType<T>(TestHost.TopPage().BindingContext);
 
     private static IEnumerable<Element> Tree(Element element) =>
@@ -170,7 +164,7 @@ public class PyExamAdminTests
         await SaveRefused("أضف سؤالاً واحداً على الأقل");
         foreach (var q in drafts) editor.Questions.Add(q);
 
-        await Until(() => editor.Classes.Any(c => c.Code == code));
+        await TestHost.Until(() => editor.Classes.Any(c => c.Code == code));
         editor.SelectedClass = editor.Classes.Single(c => c.Code == code);
         await editor.SaveExamCommand.ExecuteAsync(null);
 
@@ -236,7 +230,7 @@ public class PyExamAdminTests
         await admin.OpenSeasonCommand.ExecuteAsync(null);
         Assert.IsType<PyExamSeasonPage>(TestHost.TopPage());
         var season = TopViewModel<PyExamSeasonViewModel>();
-        await Until(() => !season.IsBusy);
+        await TestHost.Until(() => !season.IsBusy);
         Assert.Empty(season.Seasons);
         season.NewSeasonTitle = "   ";
         await season.CreateSeasonCommand.ExecuteAsync(null);
@@ -250,7 +244,7 @@ public class PyExamAdminTests
         await manage.OpenLeagueCommand.ExecuteAsync(null);
         Assert.IsType<PyExamExamLeaguePage>(TestHost.TopPage());
         var league = TopViewModel<PyExamExamLeagueViewModel>();
-        await Until(() => !league.IsBusy);
+        await TestHost.Until(() => !league.IsBusy);
         Assert.Equal(new[] { ("Sara", 2, 1), ("Omar", 1, 2), ("Lina", 0, 3) }, league.Results.Select(r => (r.Name, r.Score, r.Rank)));
 
         await league.FinalizeToSeasonCommand.ExecuteAsync(null);
@@ -271,7 +265,7 @@ public class PyExamAdminTests
         await admin.OpenQuestionBankCommand.ExecuteAsync(null);
         var page = Assert.IsType<PyExamQuestionBankPage>(TestHost.TopPage());
         var bank = (PyExamQuestionBankViewModel)page.BindingContext;
-        await Until(() => !bank.IsBusy);
+        await TestHost.Until(() => !bank.IsBusy);
 
         await bank.ImportSeedCommand.ExecuteAsync(null);
         Assert.Equal(("✓ تم استيراد 6 سؤال", true, false), (bank.SuccessMessage, bank.HasSuccess, bank.HasError));
@@ -333,7 +327,7 @@ public class PyExamAdminTests
         var admin = await OpenAdminAsync();
         await admin.OpenRevisionsCommand.ExecuteAsync(null);
         var revisions = TopViewModel<PyExamRevisionsViewModel>();
-        await Until(() => !revisions.IsBusy);
+        await TestHost.Until(() => !revisions.IsBusy);
         var open = Assert.Single(revisions.Revisions, r => r.Id == on);
         Assert.Equal(2, open.QuestionCount);
         Assert.DoesNotContain(revisions.Revisions, r => r.Id == off);

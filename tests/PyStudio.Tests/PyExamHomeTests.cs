@@ -45,12 +45,6 @@ public class PyExamHomeTests : IAsyncLifetime
         return services;
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(25);
-        Assert.True(condition());
-    }
-
     private static async Task<(string Code, PyExamChallenge Challenge)> ClassWithChallenge(IServiceProvider teacher, string expected, int maxScore = 10)
     {
         var exam = teacher.GetRequiredService<IPyExamService>();
@@ -90,14 +84,14 @@ public class PyExamHomeTests : IAsyncLifetime
         Assert.True(home.IsJoined);
         Assert.Equal(("Python A", "", ""), (home.JoinedClassName, home.JoinCodeInput, home.JoinNameInput));
         Assert.True(home.ShowLocked);
-        await Until(() => home.AssignedChallenges.Count == 2);
+        await TestHost.Until(() => home.AssignedChallenges.Count == 2, 5);
         Assert.Equal(new[] { ("one", "10 د"), ("two", "5 د") }, home.AssignedChallenges.Select(c => (c.Title, c.ScoreBadge)));
 
         // A result the student already has shows on its challenge's badge.
         var first = home.AssignedChallenges[0].Id;
         Assert.True(await student.GetRequiredService<IPyExamService>().SubmitResultAsync(code, first, "Sara", 4, false, "", "", true));
         home.Refresh();
-        await Until(() => home.AssignedChallenges.FirstOrDefault()?.ScoreBadge == "⚠️ 4/10");
+        await TestHost.Until(() => home.AssignedChallenges.FirstOrDefault()?.ScoreBadge == "⚠️ 4/10", 5);
         Assert.Equal("5 د", home.AssignedChallenges[1].ScoreBadge);
 
         await home.OpenChallengeCommand.ExecuteAsync(home.AssignedChallenges[1]);
@@ -158,7 +152,7 @@ public class PyExamHomeTests : IAsyncLifetime
 
         var leaderboard = saraServices.GetRequiredService<PyExamLeaderboardViewModel>();
         leaderboard.Load(code, "Python");
-        await Until(() => leaderboard.Students.Count == 2);
+        await TestHost.Until(() => leaderboard.Students.Count == 2, 5);
         Assert.Equal("ترتيب «Python»", leaderboard.Title);
         Assert.Equal(new[] { (1, "Sara", 10, 1), (2, "Omar", 3, 0) }, leaderboard.Students.Select(s => (s.Rank, s.Name, s.TotalScore, s.SolvedCount)));
 
@@ -181,7 +175,7 @@ public class PyExamHomeTests : IAsyncLifetime
 
         TestHost.UseIdentity(saraIdentity);
         var results = saraServices.GetRequiredService<PyExamMyResultsViewModel>();
-        await Until(() => results.Exams.Count == 2);
+        await TestHost.Until(() => results.Exams.Count == 2, 5);
         Assert.Equal(new[] { ("Closed", "بانتظار فتح المراجعة"), ("Open", "المراجعة متاحة") },
             results.Exams.Select(e => (e.Title, e.StatusText)).Order());
 
@@ -205,7 +199,7 @@ public class PyExamHomeTests : IAsyncLifetime
         var code = (await teacher.GetRequiredService<IPyExamService>().CreateClassAsync("Python C"))!;
         var dashboard = teacher.GetRequiredService<PyExamClassDashboardViewModel>();
         dashboard.Load(code, "Python C");
-        await Until(() => !dashboard.IsBusy);
+        await TestHost.Until(() => !dashboard.IsBusy, 5);
 
         foreach (var (title, expected) in new[] { (" ", "3"), ("Sum", "\n") })
         {
@@ -252,11 +246,11 @@ public class PyExamHomeTests : IAsyncLifetime
         TestHost.UseIdentity(teacherIdentity);
         var dashboard = teacher.GetRequiredService<PyExamClassDashboardViewModel>();
         dashboard.Load(code, "Python");
-        await Until(() => !dashboard.IsBusy);
+        await TestHost.Until(() => !dashboard.IsBusy, 5);
         await dashboard.OpenChallengeReviewCommand.ExecuteAsync(dashboard.Challenges.Single());
         var page = Assert.IsType<PyExamChallengeReviewPage>(TestHost.TopPage());
         var review = (PyExamChallengeReviewViewModel)page.BindingContext;
-        await Until(() => review.Submissions.Count == 1);
+        await TestHost.Until(() => review.Submissions.Count == 1, 5);
         var sub = review.Submissions[0];
         Assert.Equal(("Sara", 5, "5", "print(2)"), (sub.Name, sub.Score, sub.EditScoreText, sub.SubmittedCode));
 
@@ -337,7 +331,7 @@ public class PyExamHomeTests : IAsyncLifetime
     public async Task LockedPageHasNoPlansWithTheBillingStandInAndRefusesAnUnknownPromoCode()
     {
         var home = (await NewUser()).GetRequiredService<PyExamViewModel>();
-        await Until(() => home.NoPlansMessage != "");
+        await TestHost.Until(() => home.NoPlansMessage != "", 5);
         Assert.StartsWith("الاشتراك متاح فقط عند تثبيت التطبيق من Google Play", home.NoPlansMessage);
         Assert.Equal((true, true, false, 0), (home.ShowLocked, home.HasNoPlans, home.HasAccess, home.Plans.Count));
 

@@ -1,3 +1,4 @@
+using MauiHost;
 using Microsoft.Maui.Storage;
 using PyStudio.Services;
 using PyStudio.Services.Interfaces;
@@ -52,7 +53,7 @@ public class SignInAndSubscriptionTests
         }
         finally
         {
-            TestHost.PointAt(TestHost.Backend.BaseUrl);
+            HeadlessPlatform.PointAt(TestHost.Backend.BaseUrl);
         }
     }
 
@@ -100,7 +101,7 @@ public class SignInAndSubscriptionTests
         }
         finally
         {
-            TestHost.PointAt(TestHost.Backend.BaseUrl);
+            HeadlessPlatform.PointAt(TestHost.Backend.BaseUrl);
         }
     }
 }

@@ -24,7 +24,7 @@ public static class TestHost
     {
         HeadlessPlatform.Init(Path.Combine(Path.GetTempPath(), "pystudio-tests-" + Guid.NewGuid().ToString("N")));
         var backend = BackendServer.StartAsync().GetAwaiter().GetResult();
-        PointAt(backend.BaseUrl);
+        HeadlessPlatform.PointAt(backend.BaseUrl);
         return backend;
     });
 
@@ -57,16 +57,19 @@ public static class TestHost
         return MauiProgram.CreateMauiApp().Services;
     }
 
+    /// <summary>Waits for work the app runs without awaiting; fails after the given seconds.</summary>
+    public static async Task Until(Func<bool> done, double seconds = 10)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            await Task.Delay(20);
+        }
+    }
+
     /// <summary>The page on top of the Shell's navigation stack.</summary>
     public static Page TopPage() => Shell.Current.Navigation.NavigationStack.Last();
-
-    /// <summary>Points every outside service of the app at baseUrl.</summary>
-    public static void PointAt(string baseUrl)
-    {
-        Preferences.Set("pyexam_db_url", baseUrl);
-        Preferences.Set("pyexam_auth_url", baseUrl + "/v1");
-        Preferences.Set("pyexam_token_url", baseUrl + "/v1");
-    }
 
     /// <summary>Forgets the device's identity, so the next sign-in is another user.</summary>
     public static void NewIdentity()
