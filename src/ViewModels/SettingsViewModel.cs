@@ -26,10 +26,14 @@ public partial class SettingsViewModel : BaseViewModel
         Load();
     }
 
-    /// <summary>Reloads the saved values (a key saved from the chat page shows here).</summary>
+    /// <summary>
+    /// Reloads the saved keys (a key saved from the chat page shows here); the provider and model
+    /// choices stay as the page's pickers show them.
+    /// </summary>
     public Task LoadAsync()
     {
-        Load();
+        GroqApiKey = Preferences.Get("groq_api_key", "");
+        ApiKey = Preferences.Get("openai_api_key", "");
         return Task.CompletedTask;
     }
 

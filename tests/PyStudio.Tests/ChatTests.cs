@@ -1,8 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 using PyStudio.Models;
 using PyStudio.ViewModels;
+using PyStudio.Views;
 
 namespace PyStudio.Tests;
 
@@ -71,6 +73,18 @@ public sealed class ChatTests : IDisposable
         var reloaded = TestHost.Resolve<SettingsViewModel>();
         Assert.Equal(("OpenAI", "gsk-test", settings.AvailableGroqModels[1], "sk-test", settings.AvailableModels[1]),
             (reloaded.SelectedProvider, reloaded.GroqApiKey, reloaded.SelectedGroqModel, reloaded.ApiKey, reloaded.SelectedModel));
+
+        // A provider picked on the Settings page but not saved is the one Save stores after the page is
+        // left and shown again.
+        var page = TestHost.Resolve<SettingsPage>();
+        await Shell.Current.Navigation.PushAsync(page);
+        var providerPicker = page.GetVisualTreeDescendants().OfType<Picker>().First();
+        providerPicker.SelectedIndex = settings.AvailableProviders.IndexOf("Groq");
+        await Shell.Current.Navigation.PushAsync(new ContentPage());
+        await Shell.Current.Navigation.PopAsync();
+        ((IButtonController)page.GetVisualTreeDescendants().OfType<Button>().Single()).SendClicked();
+        Assert.Equal(("Groq", "Groq"), (providerPicker.SelectedItem, Preferences.Get("ai_provider", "")));
+        await Shell.Current.Navigation.PopAsync();
     }
 
     [Fact]
