@@ -23,7 +23,10 @@ public partial class SettingsViewModel : BaseViewModel
     {
         Title = "Settings";
         // Loaded at once: SettingsPage builds its pickers from these values in its constructor.
-        Load();
+        SelectedProvider = Preferences.Get("ai_provider", AvailableProviders[0]);
+        SelectedGroqModel = Preferences.Get("groq_model", AvailableGroqModels[0]);
+        SelectedModel = Preferences.Get("openai_model", AvailableModels[0]);
+        LoadAsync();
     }
 
     /// <summary>
@@ -35,15 +38,6 @@ public partial class SettingsViewModel : BaseViewModel
         GroqApiKey = Preferences.Get("groq_api_key", "");
         ApiKey = Preferences.Get("openai_api_key", "");
         return Task.CompletedTask;
-    }
-
-    private void Load()
-    {
-        SelectedProvider = Preferences.Get("ai_provider", AvailableProviders[0]);
-        GroqApiKey = Preferences.Get("groq_api_key", "");
-        SelectedGroqModel = Preferences.Get("groq_model", AvailableGroqModels[0]);
-        ApiKey = Preferences.Get("openai_api_key", "");
-        SelectedModel = Preferences.Get("openai_model", AvailableModels[0]);
     }
 
     [RelayCommand]
