@@ -43,6 +43,7 @@ public class FileService : IFileService
 
     private static async Task<string> ReadFileContentAsync(FileResult result)
     {
+        Exception? error = null;
         try
         {
             // Reading through the picker stream first covers platforms where FullPath is not a
@@ -61,9 +62,10 @@ public class FileService : IFileService
                 }
             }
         }
-        catch (Exception) { }
+        catch (Exception ex) { error = ex; }
 
-        // Any failure in both reads gives an empty string, so an unreadable file opens as blank.
+        // When neither read gives the content, the failure is thrown, so an unreadable file is not
+        // opened as blank.
         try
         {
             var path = result.FullPath;
@@ -72,8 +74,9 @@ public class FileService : IFileService
                 return await File.ReadAllTextAsync(path, Encoding.UTF8);
             }
         }
-        catch (Exception) { }
+        catch (Exception ex) { error = ex; }
 
+        if (error is not null) throw error;
         return string.Empty;
     }
 

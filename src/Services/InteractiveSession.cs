@@ -86,6 +86,8 @@ public sealed class InteractiveSession : IAsyncDisposable
     {
         long position = 0;
         var lineBuilder = new StringBuilder();
+        // Kept across polls, so a multi-byte UTF-8 character split between two reads decodes whole.
+        var decoder = Encoding.UTF8.GetDecoder();
 
         async Task ReadNewOutputAsync()
         {
@@ -99,13 +101,13 @@ public sealed class InteractiveSession : IAsyncDisposable
                 if (fs.Length <= position) return;
 
                 fs.Seek(position, SeekOrigin.Begin);
-                // Reads everything appended since the last poll in one buffer; a multi-byte UTF-8
-                // character split across polls decodes as replacement characters.
+                // Reads everything appended since the last poll in one buffer.
                 var buf = new byte[fs.Length - position];
                 int read = await fs.ReadAsync(buf);
                 position += read;
 
-                var text = Encoding.UTF8.GetString(buf, 0, read);
+                var chars = new char[decoder.GetCharCount(buf, 0, read)];
+                var text = new string(chars, 0, decoder.GetChars(buf, 0, read, chars, 0));
                 foreach (char c in text)
                 {
                     if (c == '\n')

@@ -30,9 +30,9 @@ public sealed class OpenAiService : IAiService, IDisposable
 
     public OpenAiService(Microsoft.Extensions.Configuration.IConfiguration config)
     {
-        // Configuration wins over the saved preference; the key is read once, so a later change in
-        // Settings needs a new instance.
-        var apiKey = config["OpenAI:ApiKey"] ?? Preferences.Get("openai_api_key", "");
+        // A configured key wins over the saved preference, which an empty entry leaves in force; the
+        // key is read once, so a later change in Settings needs a new instance.
+        var apiKey = config["OpenAI:ApiKey"] is { Length: > 0 } configured ? configured : Preferences.Get("openai_api_key", "");
         // Failing here stops the service from being built without a key instead of failing on the
         // first request.
         if (string.IsNullOrEmpty(apiKey))
@@ -209,7 +209,7 @@ public sealed class OpenAiService : IAiService, IDisposable
 
             // Cancellation surfaces as TaskCanceledException, which includes the 60-second client
             // timeout, so a timeout is also reported as "Request cancelled".
-            var response = await Task.Run(() => _http.PostAsJsonAsync("chat/completions", body, _jsonOpts, ct), ct).ConfigureAwait(false);
+            using var response = await Task.Run(() => _http.PostAsJsonAsync("chat/completions", body, _jsonOpts, ct), ct).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
                 var errBody = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
@@ -218,7 +218,7 @@ public sealed class OpenAiService : IAiService, IDisposable
                 return new AiResponse { Success = false, ErrorMessage = $"API Error {(int)response.StatusCode}: {ParseApiError(errBody)}" };
             }
 
-            var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
             using var doc = await JsonDocument.ParseAsync(stream, default, ct).ConfigureAwait(false);
 
             // A reply with no choices throws here and ends in the general catch as an error

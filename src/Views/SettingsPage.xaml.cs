@@ -31,12 +31,11 @@ public partial class SettingsPage : ContentPage
     /// Runs on every visit, so the key fields are refilled from the view model each time the page
     /// is shown.
     /// </summary>
-    protected override void OnAppearing()
+    protected override async void OnAppearing()
     {
         base.OnAppearing();
-        // This call is not awaited, so the next two lines read whatever the view model holds at
-        // this moment.
-        _vm.LoadAsync();
+        // Awaited, so the next two lines read the keys once they are loaded.
+        await _vm.LoadAsync();
         // Setting Text raises TextChanged, which writes the same value back into the view model.
         _groqKeyEntry.Text   = _vm.GroqApiKey;
         _openAiKeyEntry.Text = _vm.ApiKey;

@@ -6,8 +6,8 @@ namespace PyStudio.Views;
 public partial class StdinInputPage : ContentPage
 {
     /// <summary>
-    /// Completed exactly once by Run or Cancel; TrySetResult makes a second tap a no-op, so the
-    /// awaiting caller sees only the first choice.
+    /// Completed exactly once by Run, Cancel or the back button; TrySetResult makes a second tap a
+    /// no-op, so the awaiting caller sees only the first choice.
     /// </summary>
     private readonly TaskCompletionSource<string?> _tcs = new();
 
@@ -48,6 +48,13 @@ public partial class StdinInputPage : ContentPage
         _tcs.TrySetResult(text);
         MainThread.BeginInvokeOnMainThread(async () =>
             await Navigation.PopModalAsync());
+    }
+
+    /// <summary>The system back button closes the page as Cancel does.</summary>
+    protected override bool OnBackButtonPressed()
+    {
+        _tcs.TrySetResult(null);
+        return base.OnBackButtonPressed();
     }
 
     private void OnCancel(object? sender, EventArgs e)

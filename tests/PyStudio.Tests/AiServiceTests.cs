@@ -44,9 +44,19 @@ public class AiServiceTests
     }
 
     [Fact]
-    public void WithoutAKeyTheServiceIsRefused()
+    public async Task AnEmptyConfiguredKeyFallsBackToTheSavedOneAndWithoutEitherTheServiceIsRefused()
     {
         Preferences.Remove("openai_api_key");
         Assert.Throws<InvalidOperationException>(() => new OpenAiService(Config(null)));
+        Assert.Throws<InvalidOperationException>(() => new OpenAiService(Config("")));
+
+        Preferences.Set("openai_api_key", "sk-saved");
+        try
+        {
+            using var service = new OpenAiService(Config(""));
+            Assert.True((await ((IAiService)service).ChatAsync([new ChatMessage { Role = ChatRole.User, Content = "hi" }])).Success);
+            Assert.Equal("sk-saved", TestHost.Backend.LastChatKey);
+        }
+        finally { Preferences.Remove("openai_api_key"); }
     }
 }

@@ -73,6 +73,13 @@ public class EditorTests
         Assert.False(File.Exists(marker));
         Assert.Equal("Name: Hello سارة 12", vm.Output.Trim());
         await TestHost.Until(() => Shell.Current.Navigation.ModalStack.Count == 0, 15);
+
+        // The system back button closes the page as Cancel does.
+        run = vm.RunCommand.ExecuteAsync(null);
+        (await ModalStdinPage()).SendBackButtonPressed();
+        await Shell.Current.Navigation.PopModalAsync();
+        await run.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(File.Exists(marker));
     }
 
     private static async Task<StdinInputPage> ModalStdinPage()
@@ -168,6 +175,12 @@ public class EditorTests
             HeadlessPlatform.PickedFile = picked;
             await vm.OpenCommand.ExecuteAsync(null);
             Assert.Equal(("print('hi')", "hello.py", dir), (vm.Code, vm.FileName, python.WorkingDirectory));
+
+            // A file that can't be read shows why and leaves the open document as it was.
+            HeadlessPlatform.PickedFile = Path.Combine(dir, "gone.py");
+            await vm.OpenCommand.ExecuteAsync(null);
+            Assert.Equal(("print('hi')", "hello.py"), (vm.Code, vm.FileName));
+            Assert.NotEmpty(vm.StatusMessage);
 
             vm.Code = "print('saved')";
             await vm.SaveCommand.ExecuteAsync(null);
