@@ -97,9 +97,9 @@ public class PyExamExamService : IPyExamExamService
                 questions = publicQuestions,
             };
 
-            // The public view is written before the answer key. If the key write fails, null is
-            // returned, but the public node stays behind without a key, and
-            // GetExamResultsGradedAsync returns no rows for it.
+            // The public view is written before the answer key. If the server refuses the key,
+            // the public node is removed again and null is returned, so no exam without a key is
+            // left listed.
             var publicResponse = await _http.PutAsync(
                 $"{BaseUrl}/pyexam_exams/{examId}/public.json",
                 new StringContent(JsonSerializer.Serialize(publicBody), Encoding.UTF8, "application/json"));
@@ -110,7 +110,10 @@ public class PyExamExamService : IPyExamExamService
                 $"{BaseUrl}/pyexam_exams/{examId}/answerKey.json",
                 new StringContent(JsonSerializer.Serialize(answerKey), Encoding.UTF8, "application/json"));
             if (!keyResponse.IsSuccessStatusCode)
+            {
+                await _http.DeleteAsync($"{BaseUrl}/pyexam_exams/{examId}.json");
                 return null;
+            }
 
             return examId;
         }
@@ -191,8 +194,8 @@ public class PyExamExamService : IPyExamExamService
                 var summary = new PyExamExamSummary { Id = prop.Name };
                 if (pub.TryGetProperty("title", out var title)) summary.Title = title.GetString() ?? "";
                 if (pub.TryGetProperty("scope", out var scope)) summary.Scope = scope.GetString() ?? "";
-                // GetBoolean throws on a non-boolean value, and the outer catch then returns only
-                // the summaries built so far.
+                // GetBoolean throws on a non-boolean value, and the outer catch then reports the
+                // list as unreadable instead of returning the summaries built so far.
                 if (pub.TryGetProperty("active", out var active)) summary.Active = active.GetBoolean();
                 if (pub.TryGetProperty("reviewOpen", out var ro)) summary.ReviewOpen = ro.GetBoolean();
                 if (pub.TryGetProperty("startAt", out var sa) && sa.ValueKind == JsonValueKind.Number) summary.StartAt = sa.GetInt64();
@@ -201,7 +204,7 @@ public class PyExamExamService : IPyExamExamService
                 list.Add(summary);
             }
         }
-        catch { }
+        catch (Exception ex) { throw new InvalidOperationException("تعذّر تحميل الامتحانات: " + ex.Message, ex); }
         return list;
     }
 
@@ -516,7 +519,7 @@ public class PyExamExamService : IPyExamExamService
                 });
             }
         }
-        catch { }
+        catch (Exception ex) { throw new InvalidOperationException("تعذّر قراءة نتائج الامتحان: " + ex.Message, ex); }
 
         // OrderByDescending is a stable sort, so tied scores keep the order the results object was
         // read in. Ties still get different ranks: scores 9, 9, 7 give ranks 1, 2, 3 and not 1, 1,
@@ -582,8 +585,8 @@ public class PyExamExamService : IPyExamExamService
         {
             var existing = await GetSeasonRoundsAsync(seasonId);
             // The next round is one past the highest existing number, not the count, so gaps stay
-            // open: rounds r1 and r3 lead to r4. If the read fails, GetSeasonRoundsAsync returns
-            // an empty list, and this writes r1 again.
+            // open: rounds r1 and r3 lead to r4. If the read fails, GetSeasonRoundsAsync throws and
+            // no round is written.
             var nextRound = existing.Count == 0 ? 1 : existing.Max(r => r.RoundNumber) + 1;
 
             var body = JsonSerializer.Serialize(new { examId, title });
@@ -641,7 +644,7 @@ public class PyExamExamService : IPyExamExamService
                 }
             }
         }
-        catch { }
+        catch (Exception ex) { throw new InvalidOperationException("تعذّر قراءة جولات الموسم: " + ex.Message, ex); }
 
         return rounds.OrderBy(r => r.RoundNumber).ToList();
     }
@@ -728,15 +731,19 @@ public class PyExamExamService : IPyExamExamService
                     totalPoints,
                     roundsPlayed,
                 });
-                // The status codes from this PATCH and the PUT below are not checked. A rejected
-                // write for one student does not stop the loop, and the method still returns true.
-                await _http.PatchAsync(standingUrl,
+                // A rejected write for one student stops the loop and the method returns false;
+                // finalizing again recomputes every standing.
+                var patchResponse = await _http.PatchAsync(standingUrl,
                     new StringContent(patchBody, Encoding.UTF8, "application/json"));
+                if (!patchResponse.IsSuccessStatusCode)
+                    return false;
 
                 // Per-round key: plain value write keyed by the round's examId.
                 var perRoundUrl = standingUrl[..^".json".Length] + $"/perRound/{examId}.json";
-                await _http.PutAsync(perRoundUrl,
+                var perRoundResponse = await _http.PutAsync(perRoundUrl,
                     new StringContent(points.ToString(), Encoding.UTF8, "application/json"));
+                if (!perRoundResponse.IsSuccessStatusCode)
+                    return false;
             }
 
             return true;

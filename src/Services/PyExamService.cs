@@ -274,8 +274,9 @@ public class PyExamService : IPyExamService
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
+            throw new InvalidOperationException("تعذّر تحميل التحديات: " + ex.Message, ex);
         }
 
         return list.OrderBy(c => c.Order).ToList();
@@ -302,8 +303,9 @@ public class PyExamService : IPyExamService
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
+            throw new InvalidOperationException("تعذّر تحميل نتائجك: " + ex.Message, ex);
         }
 
         return dict;
@@ -339,6 +341,10 @@ public class PyExamService : IPyExamService
 
                 if (doc.RootElement.TryGetProperty("score", out var s))
                     bestScore = Math.Max(s.GetInt32(), score);
+
+                // Like the best score, a pass is kept when a later attempt fails.
+                if (doc.RootElement.TryGetProperty("passed", out var p) && p.ValueKind == JsonValueKind.True)
+                    passed = true;
             }
 
             var body = JsonSerializer.Serialize(new
@@ -406,8 +412,9 @@ public class PyExamService : IPyExamService
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
+            throw new InvalidOperationException("تعذّر تحميل إجابات الطلاب: " + ex.Message, ex);
         }
 
         return list.OrderByDescending(s => s.Score).ToList();
@@ -523,8 +530,9 @@ public class PyExamService : IPyExamService
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
+            throw new InvalidOperationException("تعذّر تحميل تقرير الفصل: " + ex.Message, ex);
         }
 
         var list = byUid.Values

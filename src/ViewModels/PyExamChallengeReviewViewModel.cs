@@ -61,7 +61,7 @@ namespace PyStudio.ViewModels
         private async Task SaveScore(PyExamChallengeSubmission? sub)
         {
             if (sub == null) return;
-            if (!int.TryParse(sub.EditScoreText, out var newScore) || newScore < 0)
+            if (!int.TryParse(sub.EditScoreText, out var newScore) || newScore < 0 || newScore > MaxScore)
             {
                 StatusMessage = "أدخل درجة صحيحة";
                 return;

@@ -136,9 +136,9 @@ public partial class PyExamExamManagePage : ContentPage
         // The page background follows the current mode read from AppThemeService on each call.
         Background = dark ? Brush.Black : Colors.White;
 
-        // Only direct children of ContentHost are walked; the link borders generated inside
-        // linkList are nested deeper and are not reached by this loop.
-        foreach (var child in ContentHost.Children)
+        // Every element below ContentHost is walked, so the link borders generated inside linkList
+        // are reached as well as the cards.
+        foreach (var child in ContentHost.GetVisualTreeDescendants())
         {
             if (child is not Border card) continue;
 

@@ -155,13 +155,13 @@ public partial class PyExamQuestionBankPage : ContentPage
         // gives that space to the list.
         selectionBar.SetBinding(IsVisibleProperty, static (PyExamQuestionBankViewModel vm) => vm.HasSelection);
 
-        // Rows are form, list and selection bar. The form and the bar take their natural height,
-        // and the list fills whatever is left between them.
+        // Rows are form, list and selection bar. The bar takes its natural height, and the form
+        // and the list share what is left, so a tall form scrolls inside its own half.
         var grid = new Grid
         {
             RowDefinitions =
             {
-                new RowDefinition(GridLength.Auto),
+                new RowDefinition(GridLength.Star),
                 new RowDefinition(GridLength.Star),
                 new RowDefinition(GridLength.Auto)
             }

@@ -48,6 +48,7 @@ public class ClassroomTests
         Assert.Equal(10, mine.Score);
         Assert.Equal(2, mine.Attempts);
         Assert.Equal("print(2)", mine.SubmittedCode);
+        Assert.True(mine.Passed);
 
         var other = NewDevice();
         Assert.True((await other.JoinClassAsync(code, "Omar")).Ok);

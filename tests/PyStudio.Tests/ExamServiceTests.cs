@@ -114,6 +114,10 @@ public class ExamServiceTests
         var standings = await exams.GetSeasonStandingsAsync(seasonId);
         Assert.Equal(new[] { ("First", 40, 1, 1), ("Second", 35, 1, 2) }, standings.Select(s => (s.Name, s.TotalPoints, s.RoundsPlayed, s.Rank)));
 
+        // A result the grading can't read fails the round instead of awarding points from the others.
+        await TestHost.PutAsync($"pyexam_exams/{examId}/results/u-third", new { name = "Third", answers = "0" });
+        Assert.False(await exams.FinalizeRoundAsync(seasonId, examId));
+
         Assert.True(await exams.DeleteSeasonAsync(seasonId));
         Assert.DoesNotContain(await exams.GetSeasonsAsync(), s => s.Id == seasonId);
     }

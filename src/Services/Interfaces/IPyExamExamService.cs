@@ -6,7 +6,8 @@ namespace PyStudio.Services.Interfaces;
 
 /// <summary>
 /// Teacher-side operations for exams, seasons, the question bank and revisions; most failures come
-/// back as false, null or empty lists rather than exceptions.
+/// back as false, null or empty lists rather than exceptions, but a failed read of the exams, the
+/// graded results or a season's rounds throws rather than answering a partial list.
 /// </summary>
 public interface IPyExamExamService
 {
