@@ -152,7 +152,7 @@ public partial class PyExamQuestionBankPage : ContentPage
             Children = { selectedLabel, clearButton, revisionButton, examButton }
         };
         // When there is no selection the bar is hidden and its Auto row shrinks to nothing, which
-        // gives that space to the list.
+        // gives that space to the form and the list.
         selectionBar.SetBinding(IsVisibleProperty, static (PyExamQuestionBankViewModel vm) => vm.HasSelection);
 
         // Rows are form, list and selection bar. The bar takes its natural height, and the form
