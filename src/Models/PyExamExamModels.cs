@@ -1,7 +1,3 @@
-#pragma warning disable CS8618
-using System.Text.Json.Serialization;
-using CommunityToolkit.Mvvm.ComponentModel;
-
 namespace PyStudio.Models;
 
 /// <summary>

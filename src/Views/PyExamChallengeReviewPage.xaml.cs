@@ -1,5 +1,4 @@
 using PyStudio.ViewModels;
-using PyStudio.Models;
 
 namespace PyStudio.Views;
 

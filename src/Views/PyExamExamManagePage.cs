@@ -1,13 +1,4 @@
-using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.Shapes;
-using Microsoft.Maui.Layouts;
 using PyStudio.ViewModels;
-using static Microsoft.Maui.Controls.Shapes.Path;
-using Colors = Microsoft.Maui.Graphics.Colors;
-using Grid = Microsoft.Maui.Controls.Grid;
-using Rectangle = Microsoft.Maui.Controls.Shapes.Rectangle;
-using Font = Microsoft.Maui.Font;
-using Path = Microsoft.Maui.Controls.Shapes.Path;
 
 namespace PyStudio.Views;
 public partial class PyExamExamManagePage : ContentPage

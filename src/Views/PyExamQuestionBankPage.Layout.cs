@@ -1,11 +1,7 @@
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.ApplicationModel;
-using PyStudio.Models;
-using PyStudio.ViewModels;
 
 namespace PyStudio.Views;
 

@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Microsoft.Maui.Controls;
 using PyStudio.ViewModels;
 
