@@ -2,7 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace PyStudio;
 
-public partial class AppShell : Microsoft.Maui.Controls.Shell
+public partial class AppShell : Shell
 {
 	public AppShell(IServiceProvider services)
 	{
@@ -10,15 +10,15 @@ public partial class AppShell : Microsoft.Maui.Controls.Shell
 
 		// Pages are resolved lazily on first navigation, so the window opens with an empty shell.
 		this.EditorTab.ContentTemplate =
-			new Microsoft.Maui.Controls.DataTemplate(() => services.GetRequiredService<Views.EditorPage>());
+			new DataTemplate(() => services.GetRequiredService<Views.EditorPage>());
 		// Each template calls the service provider when its tab is first shown, so page lifetime
 		// follows the registration.
 		this.ChatTab.ContentTemplate =
-			new Microsoft.Maui.Controls.DataTemplate(() => services.GetRequiredService<Views.ChatPage>());
+			new DataTemplate(() => services.GetRequiredService<Views.ChatPage>());
 		this.SettingsTab.ContentTemplate =
-			new Microsoft.Maui.Controls.DataTemplate(() => services.GetRequiredService<Views.SettingsPage>());
+			new DataTemplate(() => services.GetRequiredService<Views.SettingsPage>());
 		this.PyExamTab.ContentTemplate =
-			new Microsoft.Maui.Controls.DataTemplate(() => services.GetRequiredService<Views.PyExamPage>());
+			new DataTemplate(() => services.GetRequiredService<Views.PyExamPage>());
 
 		// Keep the title bar auto padding off whenever the native NavigationView is (re)created.
 		this.HandlerChanged += (_, _) =>
@@ -30,6 +30,6 @@ public partial class AppShell : Microsoft.Maui.Controls.Shell
 		};
 
 		// Hide the tab bar.
-		Microsoft.Maui.Controls.Shell.SetTabBarIsVisible(this, false);
+		Shell.SetTabBarIsVisible(this, false);
 	}
 }

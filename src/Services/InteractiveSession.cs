@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Text;
-using PyStudio.Services.Interfaces;
 
 namespace PyStudio.Services;
 
@@ -114,8 +113,7 @@ public sealed class InteractiveSession : IAsyncDisposable
                     {
                         var line = lineBuilder.ToString().TrimEnd('\r');
                         lineBuilder.Clear();
-                        var captured = line;
-                        MainThread.BeginInvokeOnMainThread(() => OutputReceived?.Invoke(captured));
+                        MainThread.BeginInvokeOnMainThread(() => OutputReceived?.Invoke(line));
                     }
                     else
                     {
@@ -195,8 +193,7 @@ public sealed class InteractiveSession : IAsyncDisposable
                 {
                     var prompt = lineBuilder.ToString();
                     lineBuilder.Clear();
-                    var p = prompt;
-                    MainThread.BeginInvokeOnMainThread(() => PromptReceived?.Invoke(p));
+                    MainThread.BeginInvokeOnMainThread(() => PromptReceived?.Invoke(prompt));
                 }
             }
 
@@ -217,11 +214,10 @@ public sealed class InteractiveSession : IAsyncDisposable
                 {
                     var line = lineBuilder.ToString().TrimEnd('\r');
                     lineBuilder.Clear();
-                    var captured = line;
                     if (pipe == OutputPipe.Stdout)
-                        MainThread.BeginInvokeOnMainThread(() => OutputReceived?.Invoke(captured));
+                        MainThread.BeginInvokeOnMainThread(() => OutputReceived?.Invoke(line));
                     else
-                        MainThread.BeginInvokeOnMainThread(() => ErrorReceived?.Invoke(captured));
+                        MainThread.BeginInvokeOnMainThread(() => ErrorReceived?.Invoke(line));
                 }
                 else
                 {
@@ -291,7 +287,7 @@ public sealed class InteractiveSession : IAsyncDisposable
         catch { }
         _process.Dispose();
 
-        try { if (System.IO.File.Exists(_tempFile)) System.IO.File.Delete(_tempFile); }
+        try { if (File.Exists(_tempFile)) File.Delete(_tempFile); }
         catch { }
 
         try { if (_stdinDataFile != null && File.Exists(_stdinDataFile)) File.Delete(_stdinDataFile); }

@@ -159,7 +159,6 @@ public sealed class OpenAiService : IAiService, IDisposable
             if (data == "[DONE]") break;
 
             string? text = null;
-            bool ok = false;
             try
             {
                 // A chunk that fails to parse is dropped and the stream goes on.
@@ -170,17 +169,14 @@ public sealed class OpenAiService : IAiService, IDisposable
                 // Chunks carrying only a role or a finish reason have no content and yield
                 // nothing.
                 if (delta.TryGetProperty("content", out var c))
-                {
                     text = c.GetString();
-                    ok = !string.IsNullOrEmpty(text);
-                }
             }
             catch (JsonException)
             {
                 continue;
             }
 
-            if (ok && text != null)
+            if (!string.IsNullOrEmpty(text))
                 yield return text;
         }
     }

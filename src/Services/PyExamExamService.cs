@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -292,10 +291,10 @@ public class PyExamExamService : IPyExamExamService
             else if (scope.StartsWith("class:"))
             {
                 var classCode = scope["class:".Length..];
-                var classJson = await _http.GetStringAsync($"{BaseUrl}/classrooms/{classCode}/members.json");
-                if (classJson != "null")
+                var membersJson = await _http.GetStringAsync($"{BaseUrl}/classrooms/{classCode}/members.json");
+                if (membersJson != "null")
                 {
-                    using var doc = JsonDocument.Parse(classJson);
+                    using var doc = JsonDocument.Parse(membersJson);
                     foreach (var member in doc.RootElement.EnumerateObject())
                     {
                         var memberObj = member.Value;
@@ -1066,16 +1065,16 @@ public class PyExamExamService : IPyExamExamService
         {
             var q = questions[i];
             var entry = key[i];
-            var my = i < answers.Count ? answers[i] : "";
+            var myAnswer = i < answers.Count ? answers[i] : "";
             string myText, correctText;
             bool isCorrect;
 
             if (entry.Correct is { } correct)
             {
-                isCorrect = int.TryParse(my, out var chosen) && chosen == correct;
+                isCorrect = int.TryParse(myAnswer, out var chosen) && chosen == correct;
                 // An answer that can't be parsed or is out of range is shown as unanswered, even
                 // when the raw text is not empty.
-                myText = int.TryParse(my, out var idx) && idx >= 0 && idx < q.Choices.Count
+                myText = int.TryParse(myAnswer, out var idx) && idx >= 0 && idx < q.Choices.Count
                     ? q.Choices[idx] : "— لم تُجب —";
                 // A negative correct index would throw here. Only the upper bound is checked.
                 correctText = correct < q.Choices.Count ? q.Choices[correct] : "";
@@ -1083,8 +1082,8 @@ public class PyExamExamService : IPyExamExamService
             else
             {
                 correctText = entry.Answer ?? "";
-                isCorrect = my.Trim() == correctText.Trim();
-                myText = string.IsNullOrWhiteSpace(my) ? "— لم تُجب —" : my;
+                isCorrect = myAnswer.Trim() == correctText.Trim();
+                myText = string.IsNullOrWhiteSpace(myAnswer) ? "— لم تُجب —" : myAnswer;
             }
 
             if (isCorrect) score++;

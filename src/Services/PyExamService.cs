@@ -490,10 +490,10 @@ public class PyExamService : IPyExamService
         var byUid = new Dictionary<string, PyExamStudentReport>();
         try
         {
-            var members = await _http.GetStringAsync($"{BaseUrl}/classrooms/{classCode}/members.json");
-            if (members != "null")
+            var membersJson = await _http.GetStringAsync($"{BaseUrl}/classrooms/{classCode}/members.json");
+            if (membersJson != "null")
             {
-                using var doc = JsonDocument.Parse(members);
+                using var doc = JsonDocument.Parse(membersJson);
                 foreach (var prop in doc.RootElement.EnumerateObject())
                 {
                     var name = prop.Value.TryGetProperty("name", out var nm) ? (nm.GetString() ?? "") : "";

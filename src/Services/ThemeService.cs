@@ -35,8 +35,8 @@ public class ThemeService : IThemeService
     private void ApplyTheme()
     {
         // Guard: Application.Current may be null
-        if (Microsoft.Maui.Controls.Application.Current is not null)
-            Microsoft.Maui.Controls.Application.Current.UserAppTheme =
+        if (Application.Current is not null)
+            Application.Current.UserAppTheme =
                 _isDark ? AppTheme.Dark : AppTheme.Light;
     }
 }

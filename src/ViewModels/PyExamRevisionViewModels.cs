@@ -13,7 +13,6 @@ namespace PyStudio.ViewModels;
 public partial class PyExamRevisionsViewModel : BaseViewModel
 {
     private readonly IPyExamExamService _examSvc;
-    private readonly IPyExamService _classSvc;
     private readonly IServiceProvider _services;
 
     [ObservableProperty] private bool _isAdmin;
@@ -22,7 +21,7 @@ public partial class PyExamRevisionsViewModel : BaseViewModel
 
     public PyExamRevisionsViewModel(IPyExamExamService examSvc, IPyExamService classSvc, IServiceProvider services)
     {
-        _examSvc = examSvc; _classSvc = classSvc; _services = services;
+        _examSvc = examSvc; _services = services;
         Title = "المراجعات";
         IsAdmin = classSvc.IsAdmin;
         // Fire-and-forget: the first load starts from the constructor without being awaited.

@@ -34,7 +34,7 @@ public partial class ChatPage : ContentPage
                     // scrolling; Count - 1 targets the last message.
                     await Task.Delay(100);
                     ChatList.ScrollTo(_vm.Messages.Count - 1,
-                        position: Microsoft.Maui.Controls.ScrollToPosition.End,
+                        position: ScrollToPosition.End,
                         animate: true);
                 });
         };

@@ -1,7 +1,6 @@
 using PyStudio.ViewModels;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using Microsoft.Maui.Layouts;
 using PyStudio.Helpers;
 
 namespace PyStudio.Views;
@@ -67,7 +66,6 @@ public partial class SettingsPage : ContentPage
         _groqKeyEntry = MakeEntry("gsk_...", "", fgColor, cardBg, subColor, isPassword: true);
         // Replaces a null text with "", so the view model's key is never set to null from here.
         _groqKeyEntry.TextChanged += (s, e) => _vm.GroqApiKey = e.NewTextValue ?? "";
-        var groqKeyRow = _groqKeyEntry;
 
         // Groq model picker
         var groqModelPicker = MakePicker(_vm.AvailableGroqModels, _vm.SelectedGroqModel, fgColor, cardBg);
@@ -80,7 +78,6 @@ public partial class SettingsPage : ContentPage
         // OpenAI entry
         _openAiKeyEntry = MakeEntry("sk-...", "", fgColor, cardBg, subColor, isPassword: true);
         _openAiKeyEntry.TextChanged += (s, e) => _vm.ApiKey = e.NewTextValue ?? "";
-        var openAiKeyRow = _openAiKeyEntry;
 
         // OpenAI model picker
         var openAiModelPicker = MakePicker(_vm.AvailableModels, _vm.SelectedModel, fgColor, cardBg);
@@ -139,7 +136,7 @@ public partial class SettingsPage : ContentPage
             Header("⚡ Groq  (Free & Fast)", Color.FromArgb("#56d364")),
             Sub("Get your free key at console.groq.com", subColor),
             Lbl("API Key", fgColor),
-            groqKeyRow,
+            _groqKeyEntry,
             Lbl("Model", fgColor),
             groqModelPicker));
 
@@ -148,7 +145,7 @@ public partial class SettingsPage : ContentPage
             Header("🧠 OpenAI", Color.FromArgb("#79c0ff")),
             Sub("Requires a paid subscription", subColor),
             Lbl("API Key", fgColor),
-            openAiKeyRow,
+            _openAiKeyEntry,
             Lbl("Model", fgColor),
             openAiModelPicker));
 
@@ -205,7 +202,7 @@ public partial class SettingsPage : ContentPage
             BackgroundColor = bg,
             StrokeThickness = 0,
             Padding         = new Thickness(16, 14),
-            StrokeShape     = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = new Microsoft.Maui.CornerRadius(10) },
+            StrokeShape     = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = new CornerRadius(10) },
             Content         = stack
         };
     }

@@ -21,9 +21,8 @@ public partial class StdinInputPage : ContentPage
         // Prompts are numbered from 1, e.g. ["a","b"] shows "1. a" and "2. b".
         if (inputPrompts.Count > 0)
         {
-            var hint = "Expected inputs in order:\n" +
+            HintLabel.Text = "Expected inputs in order:\n" +
                 string.Join("\n", inputPrompts.Select((p, i) => $"  {i + 1}. {p}"));
-            HintLabel.Text = hint;
         }
         else
         {

@@ -22,7 +22,7 @@ public interface IPyExamExamService
     /// Start and end are UTC and either may be null; the duration still applies inside whatever
     /// window is set.
     /// </summary>
-    Task<bool> SetWindowAsync(string examId, System.DateTime? startAtUtc, System.DateTime? endAtUtc, int durationMinutes);
+    Task<bool> SetWindowAsync(string examId, DateTime? startAtUtc, DateTime? endAtUtc, int durationMinutes);
     Task<bool> SetActiveAsync(string examId, bool active);
     Task<bool> SetReviewOpenAsync(string examId, bool open);
     Task<List<PyExamExamSummary>> GetExamsAsync();
