@@ -8,7 +8,7 @@ public partial class PyExamExamEditorPage : ContentPage
     {
         BuildEditorLayout();
         // Every binding, including the delete buttons reaching RemoveQuestionCommand through
-        // QuestionsList, resolves against this object.
+        // the question list, resolves against this object.
         BindingContext = vm;
     }
 }
